@@ -35,11 +35,11 @@ namespace SchedulerTasksHelper
         AutoResetEvent[] _waitHandles = new AutoResetEvent[Enum.GetValues(typeof(schdEvnt)).Length];
         public SchedulerMgr()
         {
-            _waitHandles[(int)schdEvnt.registry] = registryChangeEvent;
-            _waitHandles[(int)schdEvnt.sessionlogon] = _logonSessionEvent;
-            _waitHandles[(int)schdEvnt.sessionlogout] = _logoutSessionEvent;
-            _waitHandles[(int)schdEvnt.timeout] = timerElapsedEvent;
-            _waitHandles[(int)schdEvnt.exit] = processExitEvent;
+            _waitHandles[(int)schdEvnt.REGISTRY_CHANGED_EVENT] = registryChangeEvent;
+            _waitHandles[(int)schdEvnt.LOGON_SESSION_EVENT] = _logonSessionEvent;
+            _waitHandles[(int)schdEvnt.LOGOUT_SESSION_EVENT] = _logoutSessionEvent;
+            _waitHandles[(int)schdEvnt.TIMER_EVENT] = timerElapsedEvent;
+            _waitHandles[(int)schdEvnt.EXIT_EVENT] = processExitEvent;
         }
         /// <summary>
         /// Returns false when Stop ended the first-start wait, or when the manager is already
@@ -91,9 +91,9 @@ namespace SchedulerTasksHelper
                 // wait to be signaled or be ask to correct time
                 eventIndex = WaitHandle.WaitAny(_waitHandles);
                 bool restartTimer = false;
-                if (eventIndex != ((int)schdEvnt.exit)) // not time to exit just yet
+                if (eventIndex != ((int)schdEvnt.EXIT_EVENT)) // not time to exit just yet
                 {
-                    if (eventIndex == ((int)schdEvnt.registry)) // process registry change
+                    if (eventIndex == ((int)schdEvnt.REGISTRY_CHANGED_EVENT)) // process registry change
                     {
                         Log.Debug("Registry has changed");
                         // The list is refreshed before the next run time is computed, so the timer
@@ -101,15 +101,15 @@ namespace SchedulerTasksHelper
                         _schedTaskList.Refresh();
                         restartTimer = true;
                     }
-                    if (eventIndex == ((int)schdEvnt.sessionlogon)) // process session logon event
+                    if (eventIndex == ((int)schdEvnt.LOGON_SESSION_EVENT)) // process session logon event
                     {
                         logonTasks.ReStart(null);
                     }
-                    if (eventIndex == ((int)schdEvnt.sessionlogout)) // process session logout event
+                    if (eventIndex == ((int)schdEvnt.LOGOUT_SESSION_EVENT)) // process session logout event
                     {
                         logonTasks.OnLogout();
                     }
-                    if (eventIndex == ((int)schdEvnt.timeout)) // process timer
+                    if (eventIndex == ((int)schdEvnt.TIMER_EVENT)) // process timer
                     {
                         Log.Debug("Timer has elapsed");
                         restartTimer = true;
@@ -122,7 +122,7 @@ namespace SchedulerTasksHelper
                         timeTasks.ReStart(nextRunWhen);
                     }
                 }
-            } while (eventIndex != ((int)schdEvnt.exit));
+            } while (eventIndex != ((int)schdEvnt.EXIT_EVENT));
 
             // signalled, so exit
             Log.Info("EXIT event, so End process !!");
@@ -178,9 +178,9 @@ namespace SchedulerTasksHelper
                 if (processExitEvent.WaitOne(oobeWaitMiliSec))
                 {
                     TimeSpan timePassed = TimeSpan.FromTicks(DateTime.Now.Ticks - oobeBeginTicks);
-                    // Minutes is the 0-59 minutes component of the TimeSpan, not TotalMinutes.
-                    // Example: a 30-minute wait stopped after 12 min 40 s saves 18.
-                    int remOOBEWait = oobeWaitMinutes - timePassed.Minutes;
+                    // Whole minutes waited. Example: a 30-minute wait stopped after 12 min 40 s
+                    // saves 18.
+                    int remOOBEWait = oobeWaitMinutes - (int)timePassed.TotalMinutes;
                     if (remOOBEWait < 0)
                     {
                         remOOBEWait = 0;

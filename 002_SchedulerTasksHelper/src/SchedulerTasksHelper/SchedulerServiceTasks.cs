@@ -519,7 +519,8 @@ namespace SchedulerTasksHelper
 
 		public void remove(SchedulerTask st)
 		{
-
+			TasksList.Remove(st);
+			st.Dispose();
 		}
 	}
 

@@ -58,6 +58,15 @@ namespace SchedulerTasksHelperLib
         }
 
         /// <summary>
+        /// Logs a warning message.
+        /// </summary>
+        /// <param name="message">Message to log</param>
+        public void Warning(string message)
+        {
+            _log.Warn(message);
+        }
+
+        /// <summary>
         /// Logs an error message.
         /// </summary>
         /// <param name="message">Message to log</param>
