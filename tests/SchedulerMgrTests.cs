@@ -89,7 +89,7 @@ namespace SchedulerTests
             mgr.Stop();
             Assert.True(thread.Join(5000));
             Assert.False(initialized);
-            Assert.Equal(5, TestRegistry.Get(TestRegistry.Tasks, "remainingoobewait"));
+            Assert.Equal("5", TestRegistry.GetSaved(TestRegistry.Tasks, "remainingoobewait"));
             Assert.Equal(0, TestRegistry.Get(TestRegistry.Settings, "OOBE_SERVICE_RUN_COMPLETED"));
         }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Xml.Linq;
 using Microsoft.Win32;
 using NLog;
 using NLog.Config;
@@ -66,6 +67,17 @@ namespace SchedulerTests
             {
                 return key == null ? null : key.GetValue(name);
             }
+        }
+
+        /// <summary>A value as another process reads it: from the key's values.xml in the registry folder.</summary>
+        public static string GetSaved(string keyPath, string name)
+        {
+            string file = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), "LocalMachine",
+                keyPath.Replace('\\', '/').ToLowerInvariant(), "values.xml");
+            XElement value = File.Exists(file)
+                ? XDocument.Load(file).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name)
+                : null;
+            return value == null ? null : value.Value;
         }
 
         /// <summary>An existing program with no signature: the check must refuse it.</summary>

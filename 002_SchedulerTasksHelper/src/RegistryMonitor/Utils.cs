@@ -128,6 +128,7 @@ namespace RegistryMonitor
             try
             {
                 key.SetValue(keyName, keyValue, keyValueType);
+                key.Close();
             }
             catch (Exception ex)
             {
