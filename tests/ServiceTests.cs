@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using NLog;
 using NLog.Config;
 using SchedulerService;
@@ -51,6 +53,20 @@ namespace SchedulerTests
             service.StopService();
             Assert.True(TestRegistry.WaitUntil(() => ReadLog(logFile).Contains("Exit from Thread"), 5000));
             Assert.Contains("disposing " + key, ReadLog(logFile));
+        }
+
+        [Fact]
+        public void StopDuringTheFirstPauseEndsTheThreadBeforeTheSchedulerStarts()
+        {
+            TestRegistry.Reset();
+            var log = new LogCapture();
+            var service = new HostedService();
+
+            service.StartService();
+            service.StopService();
+            var thread = (Thread)typeof(Service1).GetField("SchedulerServiceThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            Assert.True(thread.Join(5000));
+            Assert.Equal(0, log.Count("starting thread"));
         }
     }
 }

@@ -17,6 +17,7 @@ namespace SchedulerService
         }
 
         private Thread SchedulerServiceThread;
+        private ManualResetEvent stopRequested = new ManualResetEvent(false);
 
         /// <summary>
         /// Work runs on a separate thread so OnStart returns at once; the Service Control Manager
@@ -32,6 +33,7 @@ namespace SchedulerService
         protected override void OnStop()
         {
             Log.Trace("TaskScheduler::OnStop");
+            stopRequested.Set();
             taskSchedulerMgr.Stop();
         }
 
@@ -55,9 +57,12 @@ namespace SchedulerService
 
         public void SchedulerThreadWork()
         {
-            // Fixed 12 second pause before setup; a stop request arriving during this wait calls
-            // Stop before Initialize has run.
-            Thread.Sleep(12000);   // Wait to initialize other procgrams
+            // Fixed 12 second pause before setup; a stop request arriving during this wait ends the
+            // thread before Initialize has run.
+            if (stopRequested.WaitOne(12000))   // Wait to initialize other procgrams
+            {
+                return;
+            }
             Log.Trace("TaskScheduler::SchedulerThreadWork starting thread.....");
             taskSchedulerMgr.Initialize();
             taskSchedulerMgr.ScheduleTasks();
@@ -67,6 +72,7 @@ namespace SchedulerService
         protected override void OnShutdown()
         {
             Log.Trace("TaskScheduler::OnShutdown, so stopping...");
+            stopRequested.Set();
             taskSchedulerMgr.Stop();
             base.OnShutdown();
         }
