@@ -105,5 +105,31 @@ namespace SchedulerTests
             mgr.Stop();
             mgr.ScheduleTasks();
         }
+
+        [Fact]
+        public void TimerRestartedWhileThePoolIsBusyStillFires()
+        {
+            var list = new SchedulerTaskList(new AutoResetEvent(false));
+            var fired = new AutoResetEvent(false);
+            var timer = new SchedulerTimer(list, fired);
+            var busy = new ManualResetEvent(false);
+            try
+            {
+                timer.Start(600000);
+                Thread.Sleep(200);
+                for (int i = 0; i < 64; i++)
+                {
+                    ThreadPool.QueueUserWorkItem(state => busy.WaitOne());
+                }
+                timer.ReStart(500);
+                busy.Set();
+                Assert.True(fired.WaitOne(5000));
+            }
+            finally
+            {
+                busy.Set();
+                list.Exit();
+            }
+        }
     }
 }

@@ -555,8 +555,8 @@ namespace SchedulerTasksHelper
 		bool processing = false;
 
 		/// <summary>
-		/// A signal (timeout false) comes from Stop and only unregisters. A timeout means the
-		/// period elapsed, and the due tasks are run.
+		/// A signal (timeout false) only unregisters; Stop unregisters the wait before it signals,
+		/// so none comes from there. A timeout means the period elapsed, and the due tasks are run.
 		/// </summary>
 		private void PeriodicProcess(object processParameter, bool timeout)
 		{
@@ -672,7 +672,7 @@ namespace SchedulerTasksHelper
 		}
 
 		/// <summary>
-		/// Ignored while tasks are being processed. Any previous wait is signalled and replaced
+		/// Ignored while tasks are being processed. Any previous wait is unregistered and replaced
 		/// first.
 		/// </summary>
 		public void Start(long tPeriod)
@@ -701,9 +701,11 @@ namespace SchedulerTasksHelper
 		{
 			if (false == processing)
 			{
+				// Unregistering cancels the pending wait, so its callback can neither run later nor
+				// unregister the wait that Start registers next.
+				if (null != Timerhandle)
+					Timerhandle.Unregister(null);
 				signalToTimer.Set();
-				// Gives the signalled callback a short time to unregister the old handle before it
-				// is replaced.
 				Thread.Sleep(30);
 			}
 		}
