@@ -413,9 +413,11 @@ namespace ZenleRen.YAP.Security
                 var wtfiData = new WinTrustFileInfo(_fileName);
                 // The unmanaged block is sized and filled from the managed WinTrustFileInfo.
                 // fDeleteOld is false because the block is freshly allocated and holds nothing to
-                // release.
+                // release. The block now holds the path string, so the temporary's finalizer must
+                // not free it; the finalizer below does.
                 this.FileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
                 Marshal.StructureToPtr(wtfiData, this.FileInfoPtr, false);
+                GC.SuppressFinalize(wtfiData);
             }
 
             public WinTrustData(String _fileName, WinTrustDataRevocationChecks revocationChecks)
@@ -424,11 +426,13 @@ namespace ZenleRen.YAP.Security
                 var wtfiData = new WinTrustFileInfo(_fileName);
                 this.FileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
                 Marshal.StructureToPtr(wtfiData, this.FileInfoPtr, false);
+                GC.SuppressFinalize(wtfiData);
             }
             ~WinTrustData()
             {
                 if (this.FileInfoPtr != IntPtr.Zero)
                 {
+                    Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(this.FileInfoPtr, (int)Marshal.OffsetOf(typeof(WinTrustFileInfo), "pszFilePath")));
                     Marshal.FreeCoTaskMem(this.FileInfoPtr);
                     this.FileInfoPtr = IntPtr.Zero;
                 }
