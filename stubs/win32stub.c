@@ -224,7 +224,7 @@ DWORD WTSGetActiveConsoleSessionId(void)
     return 1;
 }
 
-/* wtsapi32 WTSEnumerateSessionsW: the one session, active. */
+/* wtsapi32 WTSEnumerateSessionsW: the one session, active, in a buffer for WTSFreeMemory. */
 typedef struct {
     DWORD SessionId;
     const WCHAR *pWinStationName;
@@ -233,11 +233,20 @@ typedef struct {
 
 static const WTS_SESSION_INFOW sessions[] = { { 1, u"Console", 0 /* WTSActive */ } };
 
-BOOL WTSEnumerateSessionsW(HANDLE server, DWORD reserved, DWORD version, const WTS_SESSION_INFOW **info, DWORD *count)
+BOOL WTSEnumerateSessionsW(HANDLE server, DWORD reserved, DWORD version, WTS_SESSION_INFOW **info, DWORD *count)
 {
-    *info = sessions;
+    *info = malloc(sizeof sessions);
+    if (*info == NULL)
+        return 0;
+    memcpy(*info, sessions, sizeof sessions);
     *count = 1;
     return 1;
+}
+
+/* wtsapi32 WTSFreeMemory */
+void WTSFreeMemory(void *memory)
+{
+    free(memory);
 }
 
 /* wtsapi32 WTSQueryUserToken: a token for the user of session 1; any other session fails. */

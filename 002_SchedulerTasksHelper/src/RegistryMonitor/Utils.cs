@@ -71,6 +71,10 @@ namespace RegistryMonitor
             {
                 Log.Error("RegistryValueExist Error. Details " + ex.Message);
             }
+            finally
+            {
+                if (key != null) { key.Close(); }
+            }
             return returnValue;
         }
 
@@ -90,6 +94,10 @@ namespace RegistryMonitor
             {
                 Log.Error("GetRegistryValue Error. Details " + ex.Message);
                 return null;
+            }
+            finally
+            {
+                if (key != null) { key.Close(); }
             }
         }
 
@@ -153,6 +161,10 @@ namespace RegistryMonitor
                 Log.Error("GetRegistrySubKeys Error. Details: " + ex.Message);
                 return null;
             }
+            finally
+            {
+                if (key != null) { key.Close(); }
+            }
         }
 
         /// <summary>
@@ -191,6 +203,10 @@ namespace RegistryMonitor
             catch (Exception ex)
             {
                 Log.Error("RemoveRegistrySubKey Error. Details: " + ex.Message);
+            }
+            finally
+            {
+                if (key != null) { key.Close(); }
             }
         }
 

@@ -41,6 +41,7 @@ namespace SchedulerTasksHelper
                         ActiveSessionId = pSessInfo.SessionID;
                     }
                 }
+                Win32Native.WTSFreeMemory(pSessionInfo);
             }
 
             // 0xFFFFFFFF means no active session was found. It is also what
@@ -198,6 +199,7 @@ namespace SchedulerTasksHelper
                     {
                         Log.Warn("LaunchUserProcess | process did not finish, timeout reached");
                     }
+                    tempProc.Close();
                 }
                 catch (Exception ex)
                 {

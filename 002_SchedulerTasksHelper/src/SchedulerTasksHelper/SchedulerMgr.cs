@@ -185,7 +185,7 @@ namespace SchedulerTasksHelper
                     {
                         remOOBEWait = 0;
                     }
-                    Log.Debug("OOBE signaled with exit while it was waiting. EXIT - waited for:{0} - remaining to write:{1}", timePassed.Minutes, remOOBEWait);
+                    Log.Debug("OOBE signaled with exit while it was waiting. EXIT - waited for:{0} - remaining to write:{1}", (int)timePassed.TotalMinutes, remOOBEWait);
                     RegistryMonitor.Utils.SetRegistryValue(TK_TASK_REGKEY, REMAINING_OOBEWAIT, remOOBEWait, Microsoft.Win32.RegistryValueKind.DWord);
                     exitRet = OOBEWAIT_RET.EXIT;
                 }

@@ -580,12 +580,13 @@ namespace SchedulerTasksHelper
 				sizeOfLongPath = 0;
 				// The first call, with a null buffer, returns the required size including the
 				// terminator. The second call fills the buffer. The short path is then stored back
-				// into task.Name.
+				// into task.Name, unless the path can't be resolved (0).
 				sizeOfLongPath = GetShortPathNameW(task.Name, null, 0);
 				dynamicPath = new StringBuilder(sizeOfLongPath);
 				GetShortPathNameW(task.Name, dynamicPath, sizeOfLongPath);
 				Log.Trace("longPathName:" + task.Name);
-				task.Name = dynamicPath.ToString();
+				if (sizeOfLongPath > 0)
+					task.Name = dynamicPath.ToString();
 				Log.Trace("ShortPathName:" + task.Name);
 				dynamicPath = null;
 

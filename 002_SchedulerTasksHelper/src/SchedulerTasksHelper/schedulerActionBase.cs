@@ -35,11 +35,15 @@ namespace SchedulerTasksHelper
                 // The first call with a null buffer returns the size needed, including the
                 // terminator. The second call fills the buffer. The short form overwrites
                 // task.Name on the entry itself, so the check, the launch and the logs all use it.
+                // A path that can't be resolved gives 0, and the name is then kept.
                 length = GetShortPathNameW(task.Name, null, 0);
                 shortFileName2 = new StringBuilder(length);
                 GetShortPathNameW(task.Name, shortFileName2, length);
                 Log.Trace("longPathName:" + task.Name);
-                task.Name = shortFileName2.ToString();
+                if (length > 0)
+                {
+                    task.Name = shortFileName2.ToString();
+                }
                 Log.Trace("ShortPathName:" + task.Name);
                 shortFileName2 = null;
 
