@@ -54,13 +54,13 @@ namespace SchedulerTests
         public void UpdaterTaskIsWrittenWhenTheInstallPathIsKnown()
         {
             TestRegistry.Set(TestRegistry.InstallInfo, "InstallDir", "/opt/product");
-            string key = TestRegistry.Tasks + @"\" + TestRegistry.Constant<string>(typeof(SchedulerTaskList), "UDPATE_TASK");
+            string key = TestRegistry.Tasks + @"\" + TestRegistry.Constant<string>(typeof(SchedulerTaskList), "UPDATE_TASK");
 
             var list = new SchedulerTaskList(new AutoResetEvent(false));
             try
             {
                 Assert.True(TestRegistry.WaitUntil(() => TestRegistry.Get(key, "Interval") != null));
-                Assert.Equal(Path.Combine("/opt/product", TestRegistry.Constant<string>(typeof(SchedulerTaskList), "UDPATE_TASK_NAME")),
+                Assert.Equal(Path.Combine("/opt/product", TestRegistry.Constant<string>(typeof(SchedulerTaskList), "UPDATE_TASK_NAME")),
                     TestRegistry.Get(key, "TaskName"));
                 Assert.Equal(720, TestRegistry.Get(key, "Interval"));
             }

@@ -27,18 +27,18 @@ namespace SchedulerTasksHelper
             // Reserved must be 0 and version must be 1; these are the only values the API accepts.
             if (Win32Native.WTSEnumerateSessions(WTS_CURRENT_SERVER_HANDLE, (uint)0, (uint)1, ref pSessionInfo, ref iCount) != 0)
             {
-                var iDsize = Marshal.SizeOf(typeof(Win32Native.WTS_SESSION_INFO));
+                var sessionInfoSize = Marshal.SizeOf(typeof(Win32Native.WTS_SESSION_INFO));
 
                 // Entries lie back to back in one array, so the address advances by the marshalled
                 // struct size each step.
                 var current = (Int64)pSessionInfo;
                 for (int i = 0; i < iCount; i++)
                 {
-                    Win32Native.WTS_SESSION_INFO pSessInfo = (Win32Native.WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)current, typeof(Win32Native.WTS_SESSION_INFO));
-                    current += (Int64)iDsize;
-                    if (pSessInfo.State == Win32Native.WTS_CONNECTSTATE_CLASS.WTSActive)
+                    Win32Native.WTS_SESSION_INFO sessionInfo = (Win32Native.WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)current, typeof(Win32Native.WTS_SESSION_INFO));
+                    current += (Int64)sessionInfoSize;
+                    if (sessionInfo.State == Win32Native.WTS_CONNECTSTATE_CLASS.WTSActive)
                     {
-                        ActiveSessionId = pSessInfo.SessionID;
+                        ActiveSessionId = sessionInfo.SessionID;
                     }
                 }
                 Win32Native.WTSFreeMemory(pSessionInfo);
@@ -143,7 +143,7 @@ namespace SchedulerTasksHelper
                                             string workDir,
                                             int timeout)
         {
-            uint exiCode = 0;
+            uint exitCode = 0;
             var hUserToken = IntPtr.Zero;
             var startInfo = new Win32Native.STARTUPINFO();
             var procInfo = new Win32Native.PROCESS_INFORMATION();
@@ -205,7 +205,7 @@ namespace SchedulerTasksHelper
                 {
                     Log.Error("LaunchUserProcess | Exception waiting for the process to finish: " + ex.Message);
                 }
-                if (!Win32Native.GetExitCodeProcess(procInfo.hProcess, out exiCode))
+                if (!Win32Native.GetExitCodeProcess(procInfo.hProcess, out exitCode))
                 {
                     var result = Marshal.GetLastWin32Error();
                     Log.Error("LaunchUserProcess | ERROR GetExitCodeProcess failed. Win32 error: " + result + "\n");
@@ -221,10 +221,10 @@ namespace SchedulerTasksHelper
                 Win32Native.CloseHandle(procInfo.hThread);
                 Win32Native.CloseHandle(procInfo.hProcess);
             }
-            Log.Debug("LaunchUserProcess | leaving with exiCode: " + exiCode);
+            Log.Debug("LaunchUserProcess | leaving with exiCode: " + exitCode);
             // Exit codes above int.MaxValue come back negative; 0xC0000005, for example, becomes
             // -1073741819.
-            return (int)exiCode;
+            return (int)exitCode;
         }
         /// <summary>
         /// True when a user token can be obtained for the chosen session. The token is closed

@@ -171,11 +171,11 @@ namespace SchedulerTasksHelper
                     oobeWaitMinutes = RegistryMonitor.Utils.GetRegistryValue(TK_TASK_REGKEY, "oobewait", 0) as int? ?? 0;
                 }
                 // For example, 30 minutes gives 1,800,000 ms. 0 makes WaitOne return at once.
-                int oobeWaitMiliSec = oobeWaitMinutes * 60 * 1000;
+                int oobeWaitMilliSec = oobeWaitMinutes * 60 * 1000;
 
                 long oobeBeginTicks = DateTime.Now.Ticks;
-                Log.Debug("OOBE wait for {0} ms", oobeWaitMiliSec);
-                if (processExitEvent.WaitOne(oobeWaitMiliSec))
+                Log.Debug("OOBE wait for {0} ms", oobeWaitMilliSec);
+                if (processExitEvent.WaitOne(oobeWaitMilliSec))
                 {
                     TimeSpan timePassed = TimeSpan.FromTicks(DateTime.Now.Ticks - oobeBeginTicks);
                     // Whole minutes waited. Example: a 30-minute wait stopped after 12 min 40 s

@@ -71,8 +71,8 @@ namespace SchedulerTasksHelper
 
 		private NLog.Logger Log = LogManager.GetLogger("schedulerLog");
 
-		TaskStruct _taskStuct = new TaskStruct();
-		public TaskStruct TaskStruct { get { return _taskStuct; } }
+		TaskStruct _taskStruct = new TaskStruct();
+		public TaskStruct TaskStruct { get { return _taskStruct; } }
 
 		private long nextUTCTimeTicks = 0;
 
@@ -81,18 +81,18 @@ namespace SchedulerTasksHelper
 		RegistryMonitor.RegistryMonitor regMonitor;
 		AutoResetEvent mRegChangeTaskEvent = null;
 
-		public string regKeyName { get { return _taskStuct.regKeyName; } set { _taskStuct.regKeyName = value; } }
-		public string Name { get { return _taskStuct.Name; } set { _taskStuct.Name = value; } }
-		public string Parameters { get { return _taskStuct.Parameters; } set { _taskStuct.Parameters = value; } }
-		public int Interval { get { return _taskStuct.Interval; } set { _taskStuct.Interval = value; } }
-		public int Priority { get { return _taskStuct.Priority; } set { _taskStuct.Priority = value; } }
-		public int RunOnce { set { _taskStuct.RunOnce = value; } }
-		public bool isRunOnce { get { return _taskStuct.isRunOnce; } }
-		public int UserMode { set { _taskStuct.UserMode = value; } }
-		public bool isUserMode { get { return _taskStuct.isUserMode; } }
-		public int ActiveTask { set { _taskStuct.ActiveTask = value; } }
-		public bool isActiveTask { get { return _taskStuct.isActiveTask; } }
-		public DateTime NextUTCTime { get { return _taskStuct.NextUTCTime; } }
+		public string regKeyName { get { return _taskStruct.regKeyName; } set { _taskStruct.regKeyName = value; } }
+		public string Name { get { return _taskStruct.Name; } set { _taskStruct.Name = value; } }
+		public string Parameters { get { return _taskStruct.Parameters; } set { _taskStruct.Parameters = value; } }
+		public int Interval { get { return _taskStruct.Interval; } set { _taskStruct.Interval = value; } }
+		public int Priority { get { return _taskStruct.Priority; } set { _taskStruct.Priority = value; } }
+		public int RunOnce { set { _taskStruct.RunOnce = value; } }
+		public bool isRunOnce { get { return _taskStruct.isRunOnce; } }
+		public int UserMode { set { _taskStruct.UserMode = value; } }
+		public bool isUserMode { get { return _taskStruct.isUserMode; } }
+		public int ActiveTask { set { _taskStruct.ActiveTask = value; } }
+		public bool isActiveTask { get { return _taskStruct.isActiveTask; } }
+		public DateTime NextUTCTime { get { return _taskStruct.NextUTCTime; } }
 		/// <summary>
 		/// Ticks are UTC DateTime ticks. Setting 0 means "schedule from now": the next time becomes
 		/// UtcNow + Interval minutes and is written back as NextTime. Example: Interval 720 gives
@@ -119,8 +119,8 @@ namespace SchedulerTasksHelper
 
 				// This runs on every set, so each assignment writes the registry key. regKeyName
 				// must therefore already be set before this property is assigned.
-				_taskStuct.SetNextUTCTime(new DateTime(nextUTCTimeTicks));
-				String sf = "UTC:" + _taskStuct.NextUTCTime;
+				_taskStruct.SetNextUTCTime(new DateTime(nextUTCTimeTicks));
+				String sf = "UTC:" + _taskStruct.NextUTCTime;
 				Utils.SetRegistryValue(regKeyName, "FormatNextTime", sf, Microsoft.Win32.RegistryValueKind.String);
 			}
 		}
@@ -191,10 +191,10 @@ namespace SchedulerTasksHelper
 		const string TASK_KEY_PATH = @"SOFTWARE\TrueKey\Tasks";
 
 		/* Updater task fields */
-		const string UDPATE_TASK = "TaskUpdMgr";
-		const string UDPATE_TASK_NAME = @"ZenleRen.Yap.TkUpdMgr.exe";
-		const string UDPATE_TASK_PARAM = @"TaskUpdMgr";
-		const int UDPATE_TASK_INTERVAL = 720;
+		const string UPDATE_TASK = "TaskUpdMgr";
+		const string UPDATE_TASK_NAME = @"ZenleRen.Yap.TkUpdMgr.exe";
+		const string UPDATE_TASK_PARAM = @"TaskUpdMgr";
+		const int UPDATE_TASK_INTERVAL = 720;
 
 		List<SchedulerTask> TasksList = new List<SchedulerTask>();
 
@@ -276,15 +276,15 @@ namespace SchedulerTasksHelper
 
 			try 
 			{
-				string[] lSchedulerTasks = Utils.GetRegistrySubKeys(TASK_KEY_PATH, RegistryHive.LocalMachine);
-				foreach (var value in lSchedulerTasks) 
+				string[] taskKeyNames = Utils.GetRegistrySubKeys(TASK_KEY_PATH, RegistryHive.LocalMachine);
+				foreach (var taskKeyName in taskKeyNames) 
 				{
-					string fullKeyName = @"SOFTWARE\TrueKey\Tasks\" + value;
+					string fullKeyName = @"SOFTWARE\TrueKey\Tasks\" + taskKeyName;
 					if (valuesArePresent(fullKeyName)) 
 					{
 						// Tasks is disposed in DisposeTasks, or in the catch below if reading
 						// fails.
-						SchedulerTask task = new SchedulerTask(@"SOFTWARE\TrueKey\Tasks\" + value, mRegistryChangeEvent);
+						SchedulerTask task = new SchedulerTask(@"SOFTWARE\TrueKey\Tasks\" + taskKeyName, mRegistryChangeEvent);
 						try 
 						{
 							// regKeyName must be set before NextUTCTimeTicks, because that setter
@@ -404,8 +404,8 @@ namespace SchedulerTasksHelper
 			Log.Debug("getElapsedTasksList - utcNowTicks:{0} - {1}", utcNowTicks, DateTime.UtcNow);
 
 			try {
-				List<SchedulerTask> lSchedulerTime = getRunOnScheduledTimeTasksList();
-				foreach (SchedulerTask task in lSchedulerTime) {
+				List<SchedulerTask> timeTaskList = getRunOnScheduledTimeTasksList();
+				foreach (SchedulerTask task in timeTaskList) {
 					Log.Debug("getElapsedTasksList - task:{0} - NextUTCTimeTicks:{1} - NextUTCTime:{2} - isActive:{3}", task.Name, task.NextUTCTimeTicks, task.NextUTCTime, task.isActiveTask);
 					if (task.NextUTCTimeTicks > 0 && utcNowTicks >= task.NextUTCTimeTicks) {
 						Log.Debug("getElapsedTasksList - adding task:{0}", task.Name);
@@ -440,17 +440,17 @@ namespace SchedulerTasksHelper
 		private List<SchedulerTask> getRunOnScheduledTimeTasksList()
 		{
 			Log.Debug("SchedulerTaskList::getRunOnTimerTasksList - enter");
-			List<SchedulerTask> logonTaskList = new List<SchedulerTask>();
+			List<SchedulerTask> timeTaskList = new List<SchedulerTask>();
 			try
 			{
-				logonTaskList = (from x in TasksList where !x.RunOnlyOnLogon select x).ToList();
+				timeTaskList = (from x in TasksList where !x.RunOnlyOnLogon select x).ToList();
 			}
 			catch (Exception e)
 			{
 				Log.Error("ERROR creating time based task List - {0}", e);
 			}
 			Log.Debug("SchedulerTaskList::getRunOnTimerTasksList - exit");
-			return logonTaskList;
+			return timeTaskList;
 		}
 
 		/// <summary>
@@ -459,7 +459,7 @@ namespace SchedulerTasksHelper
 		/// </summary>
 		private void AddUpdaterTaskIfMissing() 
 		{
-			string keyPath = TASK_KEY_PATH + @"\" + UDPATE_TASK;
+			string keyPath = TASK_KEY_PATH + @"\" + UPDATE_TASK;
 
 			// Key paths are compared case-insensitively, because registry key names are
 			// case-insensitive.
@@ -475,14 +475,14 @@ namespace SchedulerTasksHelper
 						// Without an install path, nothing is written.
 						if (!string.IsNullOrEmpty(tkPath))
 						{
-							string tkUpdateTask = Path.Combine(tkPath, UDPATE_TASK_NAME);
+							string tkUpdateTask = Path.Combine(tkPath, UPDATE_TASK_NAME);
 
 							Utils.CreateRegistryKey(keyPath);
 							Utils.SetRegistryValue(keyPath, TASK_NAME_KEY, tkUpdateTask, RegistryValueKind.String);
-							Utils.SetRegistryValue(keyPath, PARAMETER_KEY, UDPATE_TASK_PARAM, RegistryValueKind.String);
+							Utils.SetRegistryValue(keyPath, PARAMETER_KEY, UPDATE_TASK_PARAM, RegistryValueKind.String);
 							Utils.SetRegistryValue(keyPath, PRIORITY_KEY, 0, RegistryValueKind.DWord);
 							Utils.SetRegistryValue(keyPath, "Added", 1, RegistryValueKind.DWord);
-							Utils.SetRegistryValue(keyPath, INTERVAL_KEY, UDPATE_TASK_INTERVAL, RegistryValueKind.DWord);
+							Utils.SetRegistryValue(keyPath, INTERVAL_KEY, UPDATE_TASK_INTERVAL, RegistryValueKind.DWord);
 						}
 					}
 				catch(Exception e)
@@ -537,7 +537,7 @@ namespace SchedulerTasksHelper
 		/// </summary>
 		public SchedulerTimer(object processParameter, AutoResetEvent processDoneEvent) 
 		{
-			mProcesParameter = processParameter;
+			mProcessParameter = processParameter;
 			mProcessDoneEvent = processDoneEvent;
 		}
 
@@ -550,7 +550,7 @@ namespace SchedulerTasksHelper
 		/// </summary>
 		static RegisteredWaitHandle Timerhandle;
 
-		object mProcesParameter = null;
+		object mProcessParameter = null;
 		AutoResetEvent mProcessDoneEvent = null;
 		bool processing = false;
 
@@ -569,26 +569,26 @@ namespace SchedulerTasksHelper
 
 			/* lock processing */
 			processing = true;
-			SchedulerTaskList lSchedulerTask = (SchedulerTaskList)processParameter;
-			List<SchedulerTask> taskElapsedToProcessList = lSchedulerTask.getElapsedTasksList();
+			SchedulerTaskList taskList = (SchedulerTaskList)processParameter;
+			List<SchedulerTask> taskElapsedToProcessList = taskList.getElapsedTasksList();
 
-			StringBuilder dynamicPath = null;
-			int sizeOfLongPath = -1;
+			StringBuilder shortPath = null;
+			int sizeOfShortPath = -1;
 
 			foreach (SchedulerTask task in taskElapsedToProcessList) 
 			{
-				sizeOfLongPath = 0;
+				sizeOfShortPath = 0;
 				// The first call, with a null buffer, returns the required size including the
 				// terminator. The second call fills the buffer. The short path is then stored back
 				// into task.Name, unless the path can't be resolved (0).
-				sizeOfLongPath = GetShortPathNameW(task.Name, null, 0);
-				dynamicPath = new StringBuilder(sizeOfLongPath);
-				GetShortPathNameW(task.Name, dynamicPath, sizeOfLongPath);
+				sizeOfShortPath = GetShortPathNameW(task.Name, null, 0);
+				shortPath = new StringBuilder(sizeOfShortPath);
+				GetShortPathNameW(task.Name, shortPath, sizeOfShortPath);
 				Log.Trace("longPathName:" + task.Name);
-				if (sizeOfLongPath > 0)
-					task.Name = dynamicPath.ToString();
+				if (sizeOfShortPath > 0)
+					task.Name = shortPath.ToString();
 				Log.Trace("ShortPathName:" + task.Name);
-				dynamicPath = null;
+				shortPath = null;
 
 				CertsVerifier cv = new CertsVerifier(Log);
 
@@ -604,7 +604,7 @@ namespace SchedulerTasksHelper
 						// waits a full interval.
 						task.RecalculateUTCTime();
 						Log.Debug("     TriggerTask task:{0} - paramters:{1}", task.Name, task.Parameters);
-						Log.Debug("     TriggerTask - timeToWaitMs:{0} - Priority:{1} - UserMode:{2} - RunOnce:{3}", lSchedulerTask.ProcessWaitTimeMs, task.Priority, task.isUserMode, task.isRunOnce);
+						Log.Debug("     TriggerTask - timeToWaitMs:{0} - Priority:{1} - UserMode:{2} - RunOnce:{3}", taskList.ProcessWaitTimeMs, task.Priority, task.isUserMode, task.isRunOnce);
 
 						/* verify if this is a user space task and if a user session is active */
 						if ((task.isUserMode && CreateProcessUser.IsUserSessionActive())
@@ -634,7 +634,7 @@ namespace SchedulerTasksHelper
 								// A direct launch blocks this callback for up to
 								// ProcessWaitTimeMs. The process is not killed when the wait times
 								// out.
-								if (proc.WaitForExit(lSchedulerTask.ProcessWaitTimeMs))
+								if (proc.WaitForExit(taskList.ProcessWaitTimeMs))
 								{
 									Log.Debug("     TriggerTask - Process exit code: {0}", proc.ExitCode);
 								}
@@ -684,7 +684,7 @@ namespace SchedulerTasksHelper
 				signalToTimer.Reset();
 				Log.Debug("Timer Start:{0}", tPeriod);
 				Timerhandle = ThreadPool.RegisterWaitForSingleObject(signalToTimer,
-																		new WaitOrTimerCallback(PeriodicProcess), mProcesParameter,
+																		new WaitOrTimerCallback(PeriodicProcess), mProcessParameter,
 																		tPeriod, true);
 				Log.Debug("Timer Start:{0} - Timerhandle:{1}", tPeriod, Timerhandle.GetHashCode());
 			}

@@ -27,7 +27,7 @@ namespace SchedulerTasksHelper
 
             var tasks = TaskList;
 
-            StringBuilder shortFileName2 = null;
+            StringBuilder shortFileName = null;
             int length = -1;
             foreach (var task in tasks)
             {
@@ -37,15 +37,15 @@ namespace SchedulerTasksHelper
                 // task.Name on the entry itself, so the check, the launch and the logs all use it.
                 // A path that can't be resolved gives 0, and the name is then kept.
                 length = GetShortPathNameW(task.Name, null, 0);
-                shortFileName2 = new StringBuilder(length);
-                GetShortPathNameW(task.Name, shortFileName2, length);
+                shortFileName = new StringBuilder(length);
+                GetShortPathNameW(task.Name, shortFileName, length);
                 Log.Trace("longPathName:" + task.Name);
                 if (length > 0)
                 {
-                    task.Name = shortFileName2.ToString();
+                    task.Name = shortFileName.ToString();
                 }
                 Log.Trace("ShortPathName:" + task.Name);
-                shortFileName2 = null;
+                shortFileName = null;
 
                 ProcessStartInfo exeInfo = new ProcessStartInfo(task.Name);
                 Process p = null;
