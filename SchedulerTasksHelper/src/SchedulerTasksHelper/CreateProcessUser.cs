@@ -25,7 +25,7 @@ namespace SchedulerTasksHelper
             Int32 iCount = 0;
 
             // Reserved must be 0 and version must be 1; these are the only values the API accepts.
-            if (Win32Native.WTSEnumerateSessions(WTS_CURRENT_SERVER_HANDLE, (uint)0, (uint)1, ref pSessionInfo, ref iCount) != 0)
+            if (Win32Native.WTSEnumerateSessions(WTS_CURRENT_SERVER_HANDLE, 0, 1, ref pSessionInfo, ref iCount) != 0)
             {
                 var sessionInfoSize = Marshal.SizeOf(typeof(Win32Native.WTS_SESSION_INFO));
 
@@ -35,7 +35,7 @@ namespace SchedulerTasksHelper
                 for (int i = 0; i < iCount; i++)
                 {
                     Win32Native.WTS_SESSION_INFO sessionInfo = (Win32Native.WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)current, typeof(Win32Native.WTS_SESSION_INFO));
-                    current += (Int64)sessionInfoSize;
+                    current += sessionInfoSize;
                     if (sessionInfo.State == Win32Native.WTS_CONNECTSTATE_CLASS.WTSActive)
                     {
                         ActiveSessionId = sessionInfo.SessionID;
@@ -73,7 +73,6 @@ namespace SchedulerTasksHelper
             var startInfo = new Win32Native.STARTUPINFO();
             var procInfo = new Win32Native.PROCESS_INFORMATION();
             var pEnv = IntPtr.Zero;
-            int iResultOfCreateProcessAsUser;
 
             startInfo.cb = Marshal.SizeOf(typeof(Win32Native.STARTUPINFO));
 
@@ -88,7 +87,7 @@ namespace SchedulerTasksHelper
 
                 // CREATE_UNICODE_ENVIRONMENT must accompany the block from CreateEnvironmentBlock,
                 // which is Unicode. Without it the child would misread its environment.
-                uint dwCreationFlags = Win32Native.CREATE_UNICODE_ENVIRONMENT | (uint)(visible ? Win32Native.CREATE_NEW_CONSOLE : Win32Native.CREATE_NO_WINDOW);
+                uint dwCreationFlags = Win32Native.CREATE_UNICODE_ENVIRONMENT | (visible ? Win32Native.CREATE_NEW_CONSOLE : Win32Native.CREATE_NO_WINDOW);
                 startInfo.wShowWindow = (short)(visible ? Win32Native.SW_SHOW : Win32Native.SW_HIDE);
                 // Names the interactive window station and desktop. Without it the process would
                 // start on a desktop the user cannot see.
@@ -115,8 +114,6 @@ namespace SchedulerTasksHelper
                     Log.Debug("LaunchUserProcess - no create process as user!!");
                     throw new Exception("LaunchUserProcess: CreateProcessAsUser failed.\n");
                 }
-
-                iResultOfCreateProcessAsUser = Marshal.GetLastWin32Error();
             }
             finally
             {

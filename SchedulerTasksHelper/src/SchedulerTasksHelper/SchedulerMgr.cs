@@ -116,8 +116,7 @@ namespace SchedulerTasksHelper
                     }
                     if (restartTimer) // restart the timer
                     {
-                        long
-                        nextRunWhen = _schedTaskList.getNextTimeToRunMs();
+                        long nextRunWhen = _schedTaskList.getNextTimeToRunMs();
                         Log.Debug("trying to restart myTimer with new time:{0}ms", nextRunWhen);
                         timeTasks.ReStart(nextRunWhen);
                     }

@@ -234,7 +234,7 @@ namespace SchedulerTasksHelper
 				if (!Utils.RegistryValueExist(fullKeyName, PARAMETER_KEY))
 					return false;
 			}
-			catch (Exception ex) { string m = ex.Message; status = false; }
+			catch (Exception) { status = false; }
 
 			if (status) 
 			{
@@ -249,7 +249,7 @@ namespace SchedulerTasksHelper
 							status = false;
 					}
 				}
-				catch (Exception ex) { string m = ex.Message; }
+				catch (Exception) { }
 			}
 
 			/* SchedulerTask must have Interval or must be run on logon */
@@ -416,9 +416,7 @@ namespace SchedulerTasksHelper
 				Log.Error("ERROR creating the elapsed List - {0}", E.Message);
 			}
 
-			List<SchedulerTask> elapsedOrderedList = (from o in elapsedList orderby o.Priority descending select o).ToList();
-
-			return elapsedOrderedList;
+			return (from o in elapsedList orderby o.Priority descending select o).ToList();
 		}
 
 		public List<SchedulerTask> getRunOnLogonTasksList() 
@@ -572,23 +570,18 @@ namespace SchedulerTasksHelper
 			SchedulerTaskList taskList = (SchedulerTaskList)processParameter;
 			List<SchedulerTask> taskElapsedToProcessList = taskList.getElapsedTasksList();
 
-			StringBuilder shortPath = null;
-			int sizeOfShortPath = -1;
-
 			foreach (SchedulerTask task in taskElapsedToProcessList) 
 			{
-				sizeOfShortPath = 0;
 				// The first call, with a null buffer, returns the required size including the
 				// terminator. The second call fills the buffer. The short path is then stored back
 				// into task.Name, unless the path can't be resolved (0).
-				sizeOfShortPath = GetShortPathNameW(task.Name, null, 0);
-				shortPath = new StringBuilder(sizeOfShortPath);
+				int sizeOfShortPath = GetShortPathNameW(task.Name, null, 0);
+				StringBuilder shortPath = new StringBuilder(sizeOfShortPath);
 				GetShortPathNameW(task.Name, shortPath, sizeOfShortPath);
 				Log.Trace("longPathName:" + task.Name);
 				if (sizeOfShortPath > 0)
 					task.Name = shortPath.ToString();
 				Log.Trace("ShortPathName:" + task.Name);
-				shortPath = null;
 
 				CertsVerifier cv = new CertsVerifier(Log);
 

@@ -27,17 +27,14 @@ namespace SchedulerTasksHelper
 
             var tasks = TaskList;
 
-            StringBuilder shortFileName = null;
-            int length = -1;
             foreach (var task in tasks)
             {
-                length = 0;
                 // The first call with a null buffer returns the size needed, including the
                 // terminator. The second call fills the buffer. The short form overwrites
                 // task.Name on the entry itself, so the check, the launch and the logs all use it.
                 // A path that can't be resolved gives 0, and the name is then kept.
-                length = GetShortPathNameW(task.Name, null, 0);
-                shortFileName = new StringBuilder(length);
+                int length = GetShortPathNameW(task.Name, null, 0);
+                StringBuilder shortFileName = new StringBuilder(length);
                 GetShortPathNameW(task.Name, shortFileName, length);
                 Log.Trace("longPathName:" + task.Name);
                 if (length > 0)
@@ -45,7 +42,6 @@ namespace SchedulerTasksHelper
                     task.Name = shortFileName.ToString();
                 }
                 Log.Trace("ShortPathName:" + task.Name);
-                shortFileName = null;
 
                 ProcessStartInfo exeInfo = new ProcessStartInfo(task.Name);
                 Process p = null;
