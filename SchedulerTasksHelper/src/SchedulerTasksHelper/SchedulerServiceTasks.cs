@@ -279,12 +279,12 @@ namespace SchedulerTasksHelper
 				string[] taskKeyNames = Utils.GetRegistrySubKeys(TASK_KEY_PATH, RegistryHive.LocalMachine);
 				foreach (var taskKeyName in taskKeyNames) 
 				{
-					string fullKeyName = @"SOFTWARE\TrueKey\Tasks\" + taskKeyName;
+					string fullKeyName = TASK_KEY_PATH + @"\" + taskKeyName;
 					if (valuesArePresent(fullKeyName)) 
 					{
 						// Tasks is disposed in DisposeTasks, or in the catch below if reading
 						// fails.
-						SchedulerTask task = new SchedulerTask(@"SOFTWARE\TrueKey\Tasks\" + taskKeyName, mRegistryChangeEvent);
+						SchedulerTask task = new SchedulerTask(fullKeyName, mRegistryChangeEvent);
 						try 
 						{
 							// regKeyName must be set before NextUTCTimeTicks, because that setter
@@ -367,7 +367,7 @@ namespace SchedulerTasksHelper
 
 		void OnKeyRegChanged(object sender, EventArgs e)
 		{
-			Log.Debug(@"Registry callback for:SOFTWARE\TrueKey\Tasks");
+			Log.Debug("Registry callback for:" + TASK_KEY_PATH);
 
 			// Re-reads the wait cap before signalling, so the next run uses the new value.
 			ReadProcessWaitTime();
